@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.CSharp.RuntimeBinder;
+using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using SLMPU;
 using TerraExplorerX;
@@ -221,8 +222,8 @@ namespace PyramidTool
 		{
 			
 			this.cmdAbort.Enabled = false;
-			this.Te = (TerraExplorer)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("3A4F9191-65A8-11D5-85C1-0001023952C1")));
-			this.SG = (SGWorld66)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("3A4F9199-65A8-11D5-85C1-0001023952C1")));
+			this.Te = new TerraExplorer();
+			this.SG = new SGWorld66();
             this.m_colorFormat = (tMPT_BLOCK_FORMAT)SG.GetOptionParam("PyramidImageFormat");
             this.m_elevationFormat = (tMPT_BLOCK_FORMAT)SG.GetOptionParam("PyramidElevationFormat");
             if (this.Te == null)
@@ -396,12 +397,12 @@ namespace PyramidTool
 				bool MPTUsed = this.UseMPT(raster.RasterFormat);
 				if (MPTUsed)
 				{
-					this.MPTCreator = (CreateMPT)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("A16B6129-936B-4722-A83C-1298C028AED2")));
+					this.MPTCreator = new CreateMPT();
                     this.MPUCreator = null;
                 }
 				else
 				{
-					this.MPUCreator = (CreateMPU)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("BF001C67-5DEE-40B5-85BE-A5B0E1AA0AD6")));
+					this.MPUCreator = new CreateMPU();
                     this.MPTCreator = null;
                 }
 				
