@@ -84,7 +84,19 @@ namespace PyramidTool
 			}
 			set
 			{
+				if (this.withEventsField_MPTCreator != null)
+				{
+					this.withEventsField_MPTCreator.OnError -= this.MPUMPTCreator_OnError;
+					this.withEventsField_MPTCreator.OnFinished -= this.MPUMPTCreator_OnFinished;
+					this.withEventsField_MPTCreator.OnProgress -= this.MPUMPTCreator_OnProgress;
+				}
 				this.withEventsField_MPTCreator = value;
+				if (value != null)
+				{
+					value.OnError += this.MPUMPTCreator_OnError;
+					value.OnFinished += this.MPUMPTCreator_OnFinished;
+					value.OnProgress += this.MPUMPTCreator_OnProgress;
+				}
 			}
 		}
 		
@@ -97,7 +109,19 @@ namespace PyramidTool
 			}
 			set
 			{
+				if (this.withEventsField_MPUCreator != null)
+				{
+					this.withEventsField_MPUCreator.OnError -= this.MPUMPTCreator_OnError;
+					this.withEventsField_MPUCreator.OnFinished -= this.MPUMPTCreator_OnFinished;
+					this.withEventsField_MPUCreator.OnProgress -= this.MPUMPTCreator_OnProgress;
+				}
 				this.withEventsField_MPUCreator = value;
+				if (value != null)
+				{
+					value.OnError += this.MPUMPTCreator_OnError;
+					value.OnFinished += this.MPUMPTCreator_OnFinished;
+					value.OnProgress += this.MPUMPTCreator_OnProgress;
+				}
 			}
 		}
 		
@@ -419,10 +443,10 @@ namespace PyramidTool
 					else
 					{
 						poutFileName = this.Te.FlyName;
-						num = Strings.InStrRev(poutFileName, "\\");
+						num = Strings.InStrRev(poutFileName, Path.DirectorySeparatorChar.ToString());
 						if (num != 0)
 						{
-							poutFileName = Strings.Left(poutFileName, num) + "\\";
+							poutFileName = Strings.Left(poutFileName, num);
 						}
 					}
 					
