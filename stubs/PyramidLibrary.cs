@@ -54,7 +54,8 @@ namespace SLMPU
 			}
 			using (var output = File.Create(outputFile))
 			{
-				output.Write(Encoding.UTF8.GetBytes(header), 0, Encoding.UTF8.GetByteCount(header));
+				byte[] headerBytes = Encoding.UTF8.GetBytes(header);
+				output.Write(headerBytes, 0, headerBytes.Length);
 				for (int done = 0; done < data.Length && !this.cancelled; done += BlockSize)
 				{
 					output.Write(data, done, Math.Min(BlockSize, data.Length - done));
