@@ -26,7 +26,7 @@ namespace PyramidTool
 		{
 			using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("Software\\Skyline\\TerraExplorer Globals"))
 			{
-				var value = registryKey.GetValue("LanguageId", "1033");
+				var value = registryKey?.GetValue("LanguageId", "1033") ?? "1033";
 				var cultureInfo = new CultureInfo(int.Parse(value.ToString()));
 				Thread.CurrentThread.CurrentUICulture = cultureInfo;
 			}

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,8 +30,8 @@ namespace PyramidTool.Tests
 
 		public void Dispose()
 		{
-			this.form.Close();
-			this.form.Dispose();
+			this.form?.Close();
+			this.form?.Dispose();
 			Directory.Delete(this.folder, true);
 		}
 
@@ -94,6 +96,25 @@ namespace PyramidTool.Tests
 				new[] { "/data/b.dem", "Partial", "Elevation", "3" },
 				new[] { "mem", "None", "Elevation", "1" },
 			}, this.Rows());
+		}
+
+		// The form's type initializer reads the key; it has run in this domain already, so it runs again in a new one.
+		[Fact]
+		public void StartsWithoutTheHostsSettingsKey()
+		{
+			const string key = "Software\\Skyline\\TerraExplorer Globals";
+			Registry.CurrentUser.DeleteSubKeyTree(key);
+			AppDomain domain = AppDomain.CreateDomain("no key", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				domain.DoCallBack(() => RuntimeHelpers.RunClassConstructor(typeof(PyramidTool).TypeHandle));
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+				using (RegistryKey settings = Registry.CurrentUser.CreateSubKey(key))
+					settings.SetValue("LanguageId", 1033);
+			}
 		}
 
 		[Fact]
