@@ -315,7 +315,7 @@ namespace PyramidTool
 		}
 
 		
-		public void WorkOnObj(ITerraExplorerObject66 MyObj, string SiblingItemID)
+		public void WorkOnObj(ITerraExplorerObject66 MyObj, string ItemID)
 		{
 			short rasterType = 0;
 			int rasterMipLavel = 0;
@@ -341,12 +341,12 @@ namespace PyramidTool
 				if (RasterLayer.CoordinateSystem.IsWktValid())
 					WKT = RasterLayer.CoordinateSystem.WellKnownText;
 
-				fullPipe = RasterLayer.FillStyle.Texture.FileName;
-				rasterPlug = (string)RasterLayer.GetParam(8);
+				rasterName = RasterLayer.FillStyle.Texture.FileName;
+				fullPipe = (string)RasterLayer.GetParam(8);
                 
 
-				if (fullPipe.StartsWith(".\\"))
-					fullPipe = System.IO.Path.GetDirectoryName(SG.Project.Name) + fullPipe.Substring(1);
+				if (rasterName.StartsWith(".\\"))
+					rasterName = System.IO.Path.GetDirectoryName(SG.Project.Name) + rasterName.Substring(1);
 
 				if (MyObj.ObjectType == ObjectTypeCode.OT_IMAGERY_LAYER)
 				{
@@ -361,7 +361,7 @@ namespace PyramidTool
                 if (rasterType > 0)
 				{
 
-                    rasterName = (string)MyObj.GetParam(1);
+                    rasterPlug = (string)MyObj.GetParam(1);
 					_ = (int)MyObj.GetParam(2);
                     rasterMipLavel = (int)MyObj.GetParam(3);
 					x = (double)MyObj.GetParam(4);
@@ -369,7 +369,7 @@ namespace PyramidTool
                     rx = (double)MyObj.GetParam(6);
                     ry = (double)MyObj.GetParam(7);
 
-					this.AddRaster(fullPipe,rasterPlug,rasterType,rasterName,WKT,SiblingItemID, rasterMipLavel, x,y,rx,ry);
+					this.AddRaster(rasterName,fullPipe,rasterType,rasterPlug,WKT,ItemID, rasterMipLavel, x,y,rx,ry);
 				}
 			}
 		}
