@@ -80,17 +80,17 @@ namespace PyramidTool
 		{
 			get
 			{
-				return this.withEventsField_MPTCreator;
+				return this.m_MPTCreator;
 			}
 			set
 			{
-				if (this.withEventsField_MPTCreator != null)
+				if (this.m_MPTCreator != null)
 				{
-					this.withEventsField_MPTCreator.OnError -= this.MPUMPTCreator_OnError;
-					this.withEventsField_MPTCreator.OnFinished -= this.MPUMPTCreator_OnFinished;
-					this.withEventsField_MPTCreator.OnProgress -= this.MPUMPTCreator_OnProgress;
+					this.m_MPTCreator.OnError -= this.MPUMPTCreator_OnError;
+					this.m_MPTCreator.OnFinished -= this.MPUMPTCreator_OnFinished;
+					this.m_MPTCreator.OnProgress -= this.MPUMPTCreator_OnProgress;
 				}
-				this.withEventsField_MPTCreator = value;
+				this.m_MPTCreator = value;
 				if (value != null)
 				{
 					value.OnError += this.MPUMPTCreator_OnError;
@@ -105,17 +105,17 @@ namespace PyramidTool
 		{
 			get
 			{
-				return this.withEventsField_MPUCreator;
+				return this.m_MPUCreator;
 			}
 			set
 			{
-				if (this.withEventsField_MPUCreator != null)
+				if (this.m_MPUCreator != null)
 				{
-					this.withEventsField_MPUCreator.OnError -= this.MPUMPTCreator_OnError;
-					this.withEventsField_MPUCreator.OnFinished -= this.MPUMPTCreator_OnFinished;
-					this.withEventsField_MPUCreator.OnProgress -= this.MPUMPTCreator_OnProgress;
+					this.m_MPUCreator.OnError -= this.MPUMPTCreator_OnError;
+					this.m_MPUCreator.OnFinished -= this.MPUMPTCreator_OnFinished;
+					this.m_MPUCreator.OnProgress -= this.MPUMPTCreator_OnProgress;
 				}
-				this.withEventsField_MPUCreator = value;
+				this.m_MPUCreator = value;
 				if (value != null)
 				{
 					value.OnError += this.MPUMPTCreator_OnError;
@@ -136,7 +136,7 @@ namespace PyramidTool
 		
 		public string TranslateName(string RasterName)
 		{
-			var num = 0;
+			var closePos = 0;
 			string result;
 			if (Strings.Left(RasterName, 1) != "<")
 			{
@@ -144,14 +144,14 @@ namespace PyramidTool
 			}
 			else
 			{
-				num = Strings.InStr(4, RasterName, ">");
-				if (num == 0)
+				closePos = Strings.InStr(4, RasterName, ">");
+				if (closePos == 0)
 				{
 					result = RasterName;
 				}
 				else
 				{
-					result = Strings.Mid(RasterName, 4, num - 4);
+					result = Strings.Mid(RasterName, 4, closePos - 4);
 				}
 			}
 			return result;
@@ -167,13 +167,13 @@ namespace PyramidTool
 				Raster raster = this.RasterList[i];
 				listViewItem = this.ListView1.Items.Add(this.TranslateName(this.RasterList[i].RasterName));
 				listViewItem.Checked = true;
-                var lvStatusNone = global::PyramidTool.Properties.Resources.Status_None;
+                var status = global::PyramidTool.Properties.Resources.Status_None;
                 
 				if (raster.RasterMipLavel > 1)
 				{
-                    lvStatusNone = global::PyramidTool.Properties.Resources.Status_Partial;
+                    status = global::PyramidTool.Properties.Resources.Status_Partial;
 				}
-				listViewItem.SubItems.Add(lvStatusNone);
+				listViewItem.SubItems.Add(status);
 				if (raster.RasterType == 3)
 				{
                     listViewItem.SubItems.Add(global::PyramidTool.Properties.Resources.Image);
@@ -254,7 +254,7 @@ namespace PyramidTool
 			{
 				this.Close();
 			}
-			this.IInfoTree = SG.ProjectTree;
+			this.ProjectTree = SG.ProjectTree;
 			if (this.Te.FlyName != "NO_FLY")
 			{
 				this.ReadAllLayers();
@@ -285,32 +285,32 @@ namespace PyramidTool
 
 		public void SearchTreeForRasters(string ItemID, bool ParentSelected)
 		{
-			ItemCode itemCode;
-			ItemCode itemCode2;
-			string text = "";
-			itemCode2 = ItemCode.SELECTED;
-			itemCode = ItemCode.SELECTED;
+			ItemCode nextCode;
+			ItemCode firstCode;
+			string id = "";
+			firstCode = ItemCode.SELECTED;
+			nextCode = ItemCode.SELECTED;
 			if (ParentSelected)
 			{
-				itemCode2 = ItemCode.CHILD;
-				itemCode = ItemCode.NEXT;
+				firstCode = ItemCode.CHILD;
+				nextCode = ItemCode.NEXT;
 			}
-			text = this.IInfoTree.GetNextItem(ItemID, itemCode2);
-			while (text.Length>0)
+			id = this.ProjectTree.GetNextItem(ItemID, firstCode);
+			while (id.Length>0)
 			{
-				if (this.IInfoTree.IsGroup(text))
+				if (this.ProjectTree.IsGroup(id))
 				{
-					this.SearchTreeForRasters(text, true);
+					this.SearchTreeForRasters(id, true);
 				}
 				else
 				{
-					ITerraExplorerObject66 object2 = this.IInfoTree.GetObject(text);
-					if (object2.ObjectType == ObjectTypeCode.OT_IMAGERY_LAYER || object2.ObjectType == ObjectTypeCode.OT_ELEVATION_LAYER)
+					ITerraExplorerObject66 obj = this.ProjectTree.GetObject(id);
+					if (obj.ObjectType == ObjectTypeCode.OT_IMAGERY_LAYER || obj.ObjectType == ObjectTypeCode.OT_ELEVATION_LAYER)
 					{
-						this.WorkOnObj(object2, text);
+						this.WorkOnObj(obj, id);
 					}
 				}
-				text = this.IInfoTree.GetNextItem(text, itemCode);
+				id = this.ProjectTree.GetNextItem(id, nextCode);
 			}
 		}
 
@@ -412,7 +412,7 @@ namespace PyramidTool
 		private void work()
 		{
 			string poutFileName;
-			int num;
+			int length;
 			if (this.ListView1.Items[this.WorkOnIdx].Checked)
 			{
 
@@ -437,16 +437,16 @@ namespace PyramidTool
 					if (PyramidTool.GetFileAttributes(this.Te.FlyName) == -1)
 					{
 						var tempPath = new StringBuilder(512);
-						num = PyramidTool.GetTempPath(512, tempPath);
-						poutFileName = Strings.Left(tempPath.ToString(), num);
+						length = PyramidTool.GetTempPath(512, tempPath);
+						poutFileName = Strings.Left(tempPath.ToString(), length);
 					}
 					else
 					{
 						poutFileName = this.Te.FlyName;
-						num = Strings.InStrRev(poutFileName, Path.DirectorySeparatorChar.ToString());
-						if (num != 0)
+						length = Strings.InStrRev(poutFileName, Path.DirectorySeparatorChar.ToString());
+						if (length != 0)
 						{
-							poutFileName = Strings.Left(poutFileName, num);
+							poutFileName = Strings.Left(poutFileName, length);
 						}
 					}
 					
@@ -456,11 +456,11 @@ namespace PyramidTool
 				// Geopackage (handle pipe syntax)
 				else if (raster.RasterFullPipe != null && raster.RasterFullPipe.IndexOf("|gpkg:TABLE=") != -1)
 				{
-					var raterTableName = raster.RasterFullPipe.Substring(raster.RasterFullPipe.IndexOf("|gpkg:TABLE=") + "|gpkg:TABLE=".Length);
-					if (raterTableName.IndexOf('|') != -1) {
-						raterTableName = raterTableName.Split('|')[0];
+					var tableName = raster.RasterFullPipe.Substring(raster.RasterFullPipe.IndexOf("|gpkg:TABLE=") + "|gpkg:TABLE=".Length);
+					if (tableName.IndexOf('|') != -1) {
+						tableName = tableName.Split('|')[0];
 					}
-					poutFileName = System.IO.Path.ChangeExtension(raster.RasterName, raterTableName + ".mpt");
+					poutFileName = System.IO.Path.ChangeExtension(raster.RasterName, tableName + ".mpt");
 				}
 				else
 				{
@@ -550,7 +550,7 @@ namespace PyramidTool
 			{
                 this.lbStatus.Text = global::PyramidTool.Properties.Resources.ReplaceSourceWithPyramid;
                 this.UpdateMyListView(this.WorkOnIdx, this.lbStatus.Text);
-                var RasterLayer = (ITerrainRasterLayer66)this.IInfoTree.GetObject(this.RasterList[this.WorkOnIdx].RasterID);
+                var RasterLayer = (ITerrainRasterLayer66)this.ProjectTree.GetObject(this.RasterList[this.WorkOnIdx].RasterID);
                 if(RasterLayer != null)
                 {
                     RasterLayer.FillStyle.Texture.FileName = outputFilename;
@@ -754,9 +754,9 @@ namespace PyramidTool
 		
 		private const short INVALID_FILE_ATTRIBUTES = -1;
 		
-		private CreateMPU withEventsField_MPUCreator;
+		private CreateMPU m_MPUCreator;
 		
-		private CreateMPT withEventsField_MPTCreator;
+		private CreateMPT m_MPTCreator;
 		
 		private string strPlugPath;
 		
@@ -764,7 +764,7 @@ namespace PyramidTool
 
 		private SGWorld66 SG;
 
-		private IProjectTree66 IInfoTree;
+		private IProjectTree66 ProjectTree;
 
 		private TerraExplorer Te;
 
