@@ -5,12 +5,10 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using SLMPU;
@@ -264,7 +262,6 @@ namespace PyramidTool
 					this.Close();
 				}
 			}
-			this.strPlugPath = "";
 			this.strPlugPath = (string)SG.GetParam(500);
 			if (string.IsNullOrEmpty(this.strPlugPath))
 			{
@@ -362,7 +359,6 @@ namespace PyramidTool
 				{
 
                     rasterPlug = (string)MyObj.GetParam(1);
-					_ = (int)MyObj.GetParam(2);
                     rasterMipLavel = (int)MyObj.GetParam(3);
 					x = (double)MyObj.GetParam(4);
                     y = (double)MyObj.GetParam(5);
@@ -434,7 +430,7 @@ namespace PyramidTool
 				this.UpdateMyListView(this.WorkOnIdx, this.lbStatus.Text);
 				if (Strings.Left(raster.RasterName, 1) == "<")
 				{
-					if (PyramidTool.GetFileAttributes(this.Te.FlyName) == -1)
+					if (PyramidTool.GetFileAttributes(this.Te.FlyName) == INVALID_FILE_ATTRIBUTES)
 					{
 						var tempPath = new StringBuilder(512);
 						length = PyramidTool.GetTempPath(512, tempPath);
@@ -479,7 +475,6 @@ namespace PyramidTool
                         else
                         {
                             double minmpp = SG.Terrain.BestMPP * (1 << SG.Terrain.Levels);
-                            double globeboxwidth = SG.Terrain.BestLevelWidth / 256;
 							MPTCreator.SetMpp(0.0, minmpp);
                         }
 						DefWKT = GlobeWKT;
@@ -494,7 +489,7 @@ namespace PyramidTool
 
 
 
-                    MPTCreator.SetOutputFormat((int)raster.RasterFormat,(int)raster.RasterQuality);
+                    MPTCreator.SetOutputFormat((int)raster.RasterFormat,raster.RasterQuality);
                     MPTCreator.Create(raster.RasterPlug,raster.RasterFullPipe,poutFileName,this.strPlugPath,true,false,true,(MPUType)raster.RasterType);
 				}
 				else

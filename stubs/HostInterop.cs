@@ -32,7 +32,6 @@ namespace TerraExplorerX
 				CoordinateSystem = new CoordinateSystem { WellKnownText = (string)this.root.Attribute("Wkt") },
 				BestMPP = (double?)this.root.Attribute("BestMPP") ?? 1,
 				Levels = (int?)this.root.Attribute("Levels") ?? 0,
-				BestLevelWidth = (double?)this.root.Attribute("BestLevelWidth") ?? 1,
 			};
 		}
 
@@ -67,8 +66,6 @@ namespace TerraExplorerX
 		public double BestMPP { get; set; }
 
 		public int Levels { get; set; }
-
-		public double BestLevelWidth { get; set; }
 	}
 
 	public class CoordinateSystem
@@ -142,10 +139,10 @@ namespace TerraExplorerX
 		}
 	}
 
-	// An <Imagery> or <Elevation> element: File, Plug, Param2, MipLevel, X1, Y1, X2, Y2, Pipe and Wkt.
+	// An <Imagery> or <Elevation> element: File, Plug, MipLevel, X1, Y1, X2, Y2, Pipe and Wkt.
 	internal class Layer : ITerrainRasterLayer66
 	{
-		private static readonly string[] Params = { null, "Plug", "Param2", "MipLevel", "X1", "Y1", "X2", "Y2", "Pipe" };
+		private static readonly string[] Params = { null, "Plug", null, "MipLevel", "X1", "Y1", "X2", "Y2", "Pipe" };
 
 		private readonly XElement element;
 
@@ -168,7 +165,7 @@ namespace TerraExplorerX
 
 		public FillStyle FillStyle { get; }
 
-		// 1 the plug-in's name, 2 an int, 3 the mip level, 4 to 7 the geolocation, 8 the pipe with its file resolved against the project's folder.
+		// 1 the plug-in's name, 3 the mip level, 4 to 7 the geolocation, 8 the pipe with its file resolved against the project's folder.
 		public object GetParam(int code)
 		{
 			string value = (string)this.element.Attribute(Params[code]) ?? (code == 3 ? "-1" : "0");
@@ -176,7 +173,6 @@ namespace TerraExplorerX
 			{
 				case 1:
 					return value;
-				case 2:
 				case 3:
 					return int.Parse(value, CultureInfo.InvariantCulture);
 				case 8:
